@@ -579,6 +579,7 @@ public class IPUG : MonoBehaviour
         _verticalCameraButtonPanel.SetActive(false);
         _horizontalCameraButtonPanel.SetActive(false);
         Everyplay.StartRecording();
+        StartCoroutine(Recording());
         StartCoroutine(SetCurrentFrameAsThumbnail());
     }
     IEnumerator SetCurrentFrameAsThumbnail()
