@@ -285,7 +285,7 @@ public class IPUG : MonoBehaviour
         }
         if (m_arReady)
         {
-            int rotAngle = (-camTexture.videoRotationAngle);
+            int rotAngle = -camTexture.videoRotationAngle;
             background.rectTransform.localEulerAngles = new Vector3(0, 0, rotAngle);
             placingPlane.position = ARCamera.transform.position + new Vector3(0, _planeOffSet, 0);
             ARCamera.transform.localRotation = Input.gyro.attitude * rotation;
@@ -387,7 +387,7 @@ public class IPUG : MonoBehaviour
         }
         camTexture.Play();
         background.texture = camTexture;
-        fitter.aspectRatio = (float)camTexture.width / (float)camTexture.height;
+        fitter.aspectRatio = (float)camTexture.width / camTexture.height;
 
         if (_usingBackCamera)
         {
@@ -669,7 +669,7 @@ public class IPUG : MonoBehaviour
     {
         verticalcapturedImage.texture = LastCapturedTexture;
         horizontalcapturedImage.texture = LastCapturedTexture;
-        float fitRatio = (float)LastCapturedTexture.width / (float)LastCapturedTexture.height;
+        float fitRatio = (float)LastCapturedTexture.width / LastCapturedTexture.height;
         horizontalFitter.aspectRatio = fitRatio;
         verticalFitter.aspectRatio = fitRatio;
 
