@@ -301,8 +301,7 @@ public class IPUG : MonoBehaviour
             {
                 Transform trans = pugs[_activePug].transform;
                 trans.position = new Vector3(raycastHit.point.x, placingPlane.position.y, raycastHit.point.z);
-                trans.LookAt(new Vector3(ARCamera.transform.position.x,
-                    ARCamera.transform.position.y, ARCamera.transform.position.z));
+                trans.LookAt(ARCamera.transform.position);
                 trans.rotation = Quaternion.Euler(0f, trans.rotation.eulerAngles.y, 0f);
                 hintPlane.position = trans.position;
                 hintMaterial.mainTextureOffset = new Vector2(hintPlane.position.x, hintPlane.position.z) * -2;
@@ -459,8 +458,7 @@ public class IPUG : MonoBehaviour
         {
             Transform trans = pugs[_activePug].transform;
             trans.position = pos;
-            trans.LookAt(new Vector3(ARCamera.transform.position.x,
-                ARCamera.transform.position.y, ARCamera.transform.position.z));
+            trans.LookAt(ARCamera.transform.position);
             trans.rotation = Quaternion.Euler(0f, trans.rotation.eulerAngles.y, 0f);
         }
     }
@@ -897,8 +895,7 @@ public class IPUG : MonoBehaviour
         {
             Transform trans = pugs[_activePug].transform;
             trans.position = new Vector3(raycastHit.point.x, placingPlane.position.y, raycastHit.point.z);
-            trans.LookAt(new Vector3(ARCamera.transform.position.x,
-                ARCamera.transform.position.y, ARCamera.transform.position.z));
+            trans.LookAt(ARCamera.transform.position);
             trans.rotation = Quaternion.Euler(0f, trans.rotation.eulerAngles.y, 0f);
         }
 
@@ -950,7 +947,6 @@ public class IPUG : MonoBehaviour
         if (sec < 10) secX = "0" + secX;
         string miliX = mili.ToString();
         if (mili < 10) miliX = "0" + miliX;
-        string text = minX + secX + miliX;
-        return text;
+        return minX + secX + miliX;
     }
 }
