@@ -400,9 +400,9 @@ public class IPUG : MonoBehaviour
         }
     }
 
-    public void PlacingToggle(bool iact)
+    public void PlacingToggle(bool active)
     {
-        if (iact && !_isPlacing)
+        if (active && !_isPlacing)
         {
             StartCoroutine(PanOrPlace());
         }
@@ -413,9 +413,9 @@ public class IPUG : MonoBehaviour
             _isPanning = false;
         }
     }
-    public void ShowPlacingPlane(bool iact)
+    public void ShowPlacingPlane(bool active)
     {
-        if (iact && !_isRecording)
+        if (active && !_isRecording)
             hintPlane.GetComponent<Renderer>().enabled = true;
         else
             hintPlane.GetComponent<Renderer>().enabled = false;
@@ -423,13 +423,13 @@ public class IPUG : MonoBehaviour
     IEnumerator PanOrPlace()
     {
         float timer = 0f;
-        bool plc = true;
+        bool placing = true;
         Vector3 pos = Vector3.zero;
         while (timer < 0.05f)
         {
             if (Input.touchCount > 1)
             {
-                plc = false;
+                placing = false;
                 break;
             }
 
@@ -443,7 +443,7 @@ public class IPUG : MonoBehaviour
 
             yield return null;
         }
-        if (!plc)
+        if (!placing)
         {
             _panSize = pugs[_activePug].transform.localScale.x;
             _panDistance = Vector3.Distance(Input.GetTouch(0).position, Input.GetTouch(1).position) / (Screen.width / 10);
@@ -678,12 +678,12 @@ public class IPUG : MonoBehaviour
 
     IEnumerator Recording()
     {
-        float rl = 0f;
+        float recordLength = 0f;
         while (_isRecording)
         {
-            rl += Time.deltaTime;
-            _horizontalrecordLengthText.text = recordTime(rl);
-            _verticalrecordLengthText.text = recordTime(rl);
+            recordLength += Time.deltaTime;
+            _horizontalrecordLengthText.text = recordTime(recordLength);
+            _verticalrecordLengthText.text = recordTime(recordLength);
             yield return null;
         }
         _horizontalrecordLengthText.text = string.Empty;
@@ -845,9 +845,9 @@ public class IPUG : MonoBehaviour
     public bool SelectionConfirm()
     {
         bool result = false;
-        foreach (var ipugs in FindObjectsOfType<IPUGSelection>())
+        foreach (var ips in FindObjectsOfType<IPUGSelection>())
         {
-            if (ipugs.Deselecting())
+            if (ips.Deselecting())
             {
                 result = true;
                 break;
